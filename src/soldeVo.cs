@@ -28,7 +28,7 @@ namespace soldeVo
      /* --------------------------------------------------------------------*/
      #region  Delegate Types
     public delegate void WriteNotificationDelegate(uint hItem, 
-                                                  ref object Value, 
+                                                  [MarshalAs(UnmanagedType.Struct)]ref object Value, 
                                                   ref UInt32 ResultCode);
     /// <summary>
     /// LPStr marshals these names as ANSI strings, not UTF-16.
@@ -80,12 +80,12 @@ namespace soldeVo
     [DllImport("WtOPCsvr.dll")]
     public static extern char SetWtOPCsvrQualifier(char qualifier);
     [DllImport("WtOPCsvr.dll")]
-    public static extern UInt32 CreateTag([MarshalAs(UnmanagedType.LPStr)]string Name, object Value, ushort InitialQuality, bool IsWritable);
+    public static extern UInt32 CreateTag([MarshalAs(UnmanagedType.LPStr)]string Name, [MarshalAs(UnmanagedType.Struct)]object Value, ushort InitialQuality, bool IsWritable);
     [DllImport("WtOPCsvr.dll")]
-    public static extern bool UpdateTag(UInt32 TagHandle, object Value, ushort Quality);
+    public static extern bool UpdateTag(UInt32 TagHandle, [MarshalAs(UnmanagedType.Struct)]object Value, ushort Quality);
     [DllImport("WtOPCsvr.dll")]
     public static extern bool UpdateTagWithTimeStamp(uint TagHandle, 
-                                                    object Value, 
+                                                    [MarshalAs(UnmanagedType.Struct)]object Value, 
                                                     ushort Quality, 
                                                     System.Runtime.InteropServices.ComTypes.FILETIME timestamp);
     [DllImport("WtOPCsvr.dll")]
@@ -96,9 +96,9 @@ namespace soldeVo
     [DllImport("WtOPCsvr.dll")]
     public static extern bool SetTagProperties(UInt32 TagHandle, uint PropertyID, [MarshalAs(UnmanagedType.LPStr)]string Description, object Value);
     [DllImport("WtOPCsvr.dll")]
-    public static extern bool ReadTag(UInt32 TagHandle, ref object Value);
+    public static extern bool ReadTag(UInt32 TagHandle, [MarshalAs(UnmanagedType.Struct)]ref object Value);
     [DllImport("WtOPCsvr.dll")]
-    public static extern bool ReadTagWithTimeStamp(uint TagHandle, ref object Value, ref ushort Quality, 
+    public static extern bool ReadTagWithTimeStamp(uint TagHandle, [MarshalAs(UnmanagedType.Struct)]ref object Value, ref ushort Quality, 
                                                     ref System.Runtime.InteropServices.ComTypes.FILETIME Timestamp);
     [DllImport("WtOPCsvr.dll")]
     public static extern bool SuspendTagUpdates(UInt32 TagHandle, bool OnOff);
