@@ -17,6 +17,10 @@ typedef struct {
     union { long long ll; double d; void *p; struct { void *a, *b; } rec; } u;
 } VARIANT;
 
+enum { VT_BSTR = 8 };
+
+struct tag { unsigned int handle; char *name; VARIANT value; unsigned short quality; FILETIME timestamp; BOOL writable; };
+
 typedef void (*WriteNotification)(unsigned int handle, VARIANT *value, unsigned int *resultCode);
 
 struct registration { char clsid[37]; char *name, *descr, *exePath; };
@@ -28,10 +32,74 @@ static WriteNotification writeCallback;
 static int convertToNativeType;
 static struct registration *registry;
 static size_t registryCount;
+static struct tag *tags;
+static size_t tagCount;
+static unsigned int lastHandle;
 
 static char *copy_string(const char *s)
 {
     return s ? strdup(s) : NULL;
+}
+
+/* A BSTR as Mono makes it here: malloc'ed, its byte length as 4 bytes before the text, a 2-byte 0 after. */
+static void *copy_bstr(const void *text)
+{
+    unsigned int bytes;
+    char *block;
+    if (!text)
+        return NULL;
+    memcpy(&bytes, (const char *)text - 4, 4);
+    block = malloc(4 + bytes + 2);
+    if (!block)
+        return NULL;
+    memcpy(block, (const char *)text - 4, 4 + bytes);
+    block[4 + bytes] = block[5 + bytes] = 0;
+    return block + 4;
+}
+
+static void clear_variant(VARIANT *v)
+{
+    if (v->vt == VT_BSTR && v->u.p)
+        free((char *)v->u.p - 4);
+    memset(v, 0, sizeof *v);
+}
+
+/* Replaces *to with a copy of *from that owns its own string. */
+static void copy_variant(VARIANT *to, const VARIANT *from)
+{
+    VARIANT copy = *from;
+    if (copy.vt == VT_BSTR)
+        copy.u.p = copy_bstr(from->u.p);
+    clear_variant(to);
+    *to = copy;
+}
+
+static FILETIME now_filetime(void)
+{
+    struct timespec ts;
+    unsigned long long ticks;
+    FILETIME ft;
+    clock_gettime(CLOCK_REALTIME, &ts);
+    ticks = ((unsigned long long)ts.tv_sec + 11644473600ULL) * 10000000ULL + (unsigned long long)ts.tv_nsec / 100;
+    ft.low = (unsigned int)ticks;
+    ft.high = (unsigned int)(ticks >> 32);
+    return ft;
+}
+
+static struct tag *find_tag(unsigned int handle)
+{
+    size_t i;
+    for (i = 0; handle && i < tagCount; i++)
+        if (tags[i].handle == handle)
+            return &tags[i];
+    return NULL;
+}
+
+static void forget_tag(struct tag *t)
+{
+    free(t->name);
+    clear_variant(&t->value);
+    *t = tags[--tagCount];
 }
 
 /* Checks an 8-4-4-4-12 hex CLSID, braces optional, and writes it upper case without braces. */
@@ -89,6 +157,8 @@ BOOL UninitWTOPCsvr(void)
         return 0;
     running = 0;
     writeCallback = NULL;
+    while (tagCount)
+        forget_tag(&tags[0]);
     return 1;
 }
 
@@ -143,4 +213,70 @@ BOOL Deactivate30MinTimer(const char *authorization)
 {
     (void)authorization;
     return 0;
+}
+
+unsigned int CreateTag(const char *name, VARIANT value, unsigned short quality, BOOL writable)
+{
+    size_t i;
+    struct tag *grown;
+    if (!running || !name || !*name)
+        return 0;
+    for (i = 0; i < tagCount; i++)
+        if (!strcmp(tags[i].name, name))
+            return 0;
+    grown = realloc(tags, (tagCount + 1) * sizeof *tags);
+    if (!grown)
+        return 0;
+    tags = grown;
+    memset(&tags[tagCount], 0, sizeof *tags);
+    tags[tagCount].handle = ++lastHandle;
+    tags[tagCount].name = copy_string(name);
+    copy_variant(&tags[tagCount].value, &value);
+    tags[tagCount].quality = quality;
+    tags[tagCount].timestamp = now_filetime();
+    tags[tagCount].writable = writable;
+    return tags[tagCount++].handle;
+}
+
+BOOL UpdateTagWithTimeStamp(unsigned int handle, VARIANT value, unsigned short quality, FILETIME timestamp)
+{
+    struct tag *t = find_tag(handle);
+    if (!t)
+        return 0;
+    copy_variant(&t->value, &value);
+    t->quality = quality;
+    t->timestamp = timestamp;
+    return 1;
+}
+
+BOOL UpdateTag(unsigned int handle, VARIANT value, unsigned short quality)
+{
+    return UpdateTagWithTimeStamp(handle, value, quality, now_filetime());
+}
+
+BOOL ReadTagWithTimeStamp(unsigned int handle, VARIANT *value, unsigned short *quality, FILETIME *timestamp)
+{
+    struct tag *t = find_tag(handle);
+    if (!t)
+        return 0;
+    copy_variant(value, &t->value);
+    *quality = t->quality;
+    *timestamp = t->timestamp;
+    return 1;
+}
+
+BOOL ReadTag(unsigned int handle, VARIANT *value)
+{
+    unsigned short quality;
+    FILETIME timestamp;
+    return ReadTagWithTimeStamp(handle, value, &quality, &timestamp);
+}
+
+BOOL RemoveTag(unsigned int handle)
+{
+    struct tag *t = find_tag(handle);
+    if (!t)
+        return 0;
+    forget_tag(t);
+    return 1;
 }
