@@ -2,8 +2,11 @@
  * It is not that library: it serves no real OPC client and writes no Windows registry.
  * It holds only the functions that velvatixOPCSrvCls calls, keeping the server's state
  * in this process so that the class can run on Linux under Mono. Built with gcc by
- * WtOPCsvr.targets into the output folder of each project that runs the class. */
+ * WtOPCsvr.targets into the output folder of each project that runs the class.
+ * ClientConnect, ClientDisconnect and ClientWriteTag, at the end, play the OPC clients that
+ * these machines lack: src/ does not declare them; only tests and tries call them. */
 #include <ctype.h>
+#include <math.h>
 #include <stdlib.h>
 #include <string.h>
 #include <time.h>
@@ -14,10 +17,11 @@ typedef struct { unsigned int low, high; } FILETIME;
 
 typedef struct {
     unsigned short vt, reserved1, reserved2, reserved3;
-    union { long long ll; double d; void *p; struct { void *a, *b; } rec; } u;
+    union { long long ll; short s; float f; double d; void *p; struct { void *a, *b; } rec; } u;
 } VARIANT;
 
-enum { VT_BSTR = 8 };
+enum { VT_I2 = 2, VT_I4, VT_R4, VT_R8, VT_BSTR = 8, VT_BOOL = 11,
+       VT_I1 = 16, VT_UI1, VT_UI2, VT_UI4, VT_I8, VT_UI8, VT_INT, VT_UINT };
 
 struct tag { unsigned int handle; char *name; VARIANT value; unsigned short quality; FILETIME timestamp; BOOL writable; };
 
@@ -35,6 +39,7 @@ static size_t registryCount;
 static struct tag *tags;
 static size_t tagCount;
 static unsigned int lastHandle;
+static int clients;
 
 static char *copy_string(const char *s)
 {
@@ -156,6 +161,7 @@ BOOL UninitWTOPCsvr(void)
     if (!running)
         return 0;
     running = 0;
+    clients = 0;
     writeCallback = NULL;
     while (tagCount)
         forget_tag(&tags[0]);
@@ -278,5 +284,86 @@ BOOL RemoveTag(unsigned int handle)
     if (!t)
         return 0;
     forget_tag(t);
+    return 1;
+}
+
+int NumbrClientConnections(void)
+{
+    return clients;
+}
+
+/* The demo serves clients for 30 minutes from InitWTOPCsvr. */
+static int expired(void)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    return now.tv_sec - startedAt.tv_sec >= 30 * 60;
+}
+
+static int number_of(const VARIANT *v, double *d)
+{
+    long long n = v->u.ll;
+    switch (v->vt) {
+    case VT_I1: *d = (signed char)n; return 1;
+    case VT_UI1: *d = (unsigned char)n; return 1;
+    case VT_I2: case VT_BOOL: *d = (short)n; return 1;
+    case VT_UI2: *d = (unsigned short)n; return 1;
+    case VT_I4: case VT_INT: *d = (int)n; return 1;
+    case VT_UI4: case VT_UINT: *d = (unsigned int)n; return 1;
+    case VT_I8: *d = (double)n; return 1;
+    case VT_UI8: *d = (double)(unsigned long long)n; return 1;
+    case VT_R4: *d = v->u.f; return 1;
+    case VT_R8: *d = v->u.d; return 1;
+    }
+    return 0;
+}
+
+/* Makes *v a number or bool of type vt; integers take the nearest value. */
+static int convert_to(unsigned short vt, double d, VARIANT *v)
+{
+    memset(v, 0, sizeof *v);
+    v->vt = vt;
+    switch (vt) {
+    case VT_R4: v->u.f = (float)d; return 1;
+    case VT_R8: v->u.d = d; return 1;
+    case VT_BOOL: v->u.s = d != 0 ? -1 : 0; return 1;
+    case VT_I1: case VT_UI1: case VT_I2: case VT_UI2: case VT_I4: case VT_INT:
+    case VT_UI4: case VT_UINT: case VT_I8: case VT_UI8:
+        v->u.ll = (long long)nearbyint(d);
+        return 1;
+    }
+    return 0;
+}
+
+BOOL ClientConnect(void)
+{
+    if (!running || expired())
+        return 0;
+    clients++;
+    return 1;
+}
+
+BOOL ClientDisconnect(void)
+{
+    if (!clients)
+        return 0;
+    clients--;
+    return 1;
+}
+
+/* A client writes a tag: the write callback gets it, and its UpdateTag sets the tag. */
+BOOL ClientWriteTag(unsigned int handle, VARIANT *value, unsigned int *resultCode)
+{
+    struct tag *t = find_tag(handle);
+    VARIANT converted;
+    double number;
+    if (!clients || expired() || !t || !t->writable || !writeCallback)
+        return 0;
+    if (convertToNativeType && value->vt != t->value.vt) {
+        if (!number_of(value, &number) || !convert_to(t->value.vt, number, &converted))
+            return 0;
+        value = &converted;
+    }
+    writeCallback(handle, value, resultCode);
     return 1;
 }
