@@ -107,6 +107,13 @@ static void forget_tag(struct tag *t)
     *t = tags[--tagCount];
 }
 
+static void forget_strings(struct registration *r)
+{
+    free(r->name);
+    free(r->descr);
+    free(r->exePath);
+}
+
 /* Checks an 8-4-4-4-12 hex CLSID, braces optional, and writes it upper case without braces. */
 static int normalize_clsid(const char *clsid, char out[37])
 {
@@ -184,9 +191,7 @@ BOOL UpdateRegistry(const char *clsid, const char *name, const char *descr, cons
         registry = entry;
         registryCount++;
     } else {
-        free(registry[i].name);
-        free(registry[i].descr);
-        free(registry[i].exePath);
+        forget_strings(&registry[i]);
     }
     entry = &registry[i];
     memcpy(entry->clsid, normalized, sizeof normalized);
@@ -204,9 +209,7 @@ BOOL UnregisterServer(const char *clsid, const char *name)
         return 0;
     for (i = 0; i < registryCount; i++) {
         if (!strcmp(registry[i].clsid, normalized) && !strcmp(registry[i].name, name)) {
-            free(registry[i].name);
-            free(registry[i].descr);
-            free(registry[i].exePath);
+            forget_strings(&registry[i]);
             registry[i] = registry[--registryCount];
             return 1;
         }
