@@ -218,7 +218,7 @@ namespace soldeVo
             velvatixEventArgs e1 = new velvatixEventArgs(hItem, Value);
             UpdateTag(hItem, Value, (ushort)OPC_Quality.OPC_QUALITY_GOOD);
             ResultCode = (uint)OPC_Quality.OPC_QUALITY_GOOD;
-            writeTagHandler(e1);
+            writeTagHandler?.Invoke(e1);
         }
         catch
         {

@@ -37,11 +37,12 @@ public class ClientTests
     {
         using (var server = ServerTests.Start())
         {
-            velvatixEventArgs seen = null;
-            server.velvatixEventWriteTag += e => seen = e;
             uint speed = server.velvatixCreateTag("speed", 0, OPC_Quality.OPC_QUALITY_BAD, true);
             Assert.True(ClientConnect());
+            Assert.Equal(192u, Write(speed, 5));
 
+            velvatixEventArgs seen = null;
+            server.velvatixEventWriteTag += e => seen = e;
             Assert.Equal(192u, Write(speed, 7));
             Assert.Equal(speed, seen.opcHandle);
             Assert.Equal(7, seen.opcValue);
