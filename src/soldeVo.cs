@@ -305,10 +305,14 @@ namespace soldeVo
     {
         try
         {
-            // Frees the handle taken in velvatixInitOPC, then shuts the native server down. Any
-            // exception is swallowed, so callers get no failure signal.
+            // Shuts the native server down, so it can no longer call the delegate, then frees the
+            // handle taken in velvatixInitOPC. An instance that holds no handle leaves the server
+            // as it is. Any exception is swallowed, so callers get no failure signal.
+            if (gch.IsAllocated)
+            {
+                UninitWTOPCsvr();
+            }
             gch.Free();
-            UninitWTOPCsvr();
         }
         catch
         {
