@@ -245,7 +245,11 @@ namespace soldeVo
         WriteNotificationDelegate proc1 = new WriteNotificationDelegate(LocalWriteCallBack);
         // The native library keeps only a raw pointer to this delegate, so the handle pins it
         // against garbage collection for as long as the server can call back. It is released in
-        // velvatixDownOPC.
+        // velvatixDownOPC, or here when init runs again and a new delegate takes its place.
+        if (gch.IsAllocated)
+        {
+            gch.Free();
+        }
         gch = GCHandle.Alloc(proc1);
 
         // true asks the library to convert written values to the tag's native type before the
