@@ -230,10 +230,9 @@ namespace soldeVo
     {
         
         SetVendorInfo("www.opcvendor.example");
-        bool Result;
         // velvatixGuid is passed as the server CLSID string, so set it before this call.
         // velvatixServerRate defaults to 250.
-        Result = InitWTOPCsvr(velvatixGuid, velvatixServerRate);
+        bool Result = InitWTOPCsvr(velvatixGuid, velvatixServerRate);
         if (!Result)
         {
             // Returns 0 on success, 1 if the server could not start, and 2 if write notification
@@ -254,7 +253,7 @@ namespace soldeVo
 
         // true asks the library to convert written values to the tag's native type before the
         // callback gets them.
-        Result = EnableWriteNotification((WriteNotificationDelegate)proc1, true);
+        Result = EnableWriteNotification(proc1, true);
         if (!Result)
         {
             return 2;
@@ -327,16 +326,14 @@ namespace soldeVo
     public int velvatixNumberOfClientConnectioned()
     {
         // Returns the library's current count of connected clients. Nothing is cached here.
-        int ResultCode = NumbrClientConnections();
-        return ResultCode;
+        return NumbrClientConnections();
     }
     //create tag
     public UInt32 velvatixCreateTag(string Name, object Value,  OPC_Quality InitialQuality, bool IsWriteable)
     {
         // The returned handle identifies the tag in every later read, update and remove call.
         // Quality is passed as its raw ushort value.
-        UInt32 ResultCode = CreateTag(Name, Value, (ushort)InitialQuality, IsWriteable);
-        return ResultCode;
+        return CreateTag(Name, Value, (ushort)InitialQuality, IsWriteable);
     }
     public bool velvatixReadTag(UInt32 TagHandle, ref object Value)
     {
@@ -392,8 +389,7 @@ namespace soldeVo
         System.Runtime.InteropServices.ComTypes.FILETIME timestampA = new System.Runtime.InteropServices.ComTypes.FILETIME();
         l2iUnion tem1 = new l2iUnion();
 
-        bool Result = false;
-        Result = ReadTagWithTimeStamp(TagHandle, ref Value, ref Quality, ref timestampA);
+        bool Result = ReadTagWithTimeStamp(TagHandle, ref Value, ref Quality, ref timestampA);
         if (Result)
         {
             // Joins the two halves back into one 64-bit value, the reverse of
