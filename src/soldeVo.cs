@@ -180,29 +180,29 @@ namespace soldeVo
         {
             // Lock-free subscribe. If another thread changes writeTagHandler between the read and
             // the swap, CompareExchange returns that newer value and the loop retries on it.
-            velvatixEventHandler eh = writeTagHandler;
-            velvatixEventHandler eh2;
+            velvatixEventHandler current = writeTagHandler;
+            velvatixEventHandler expected;
             do
             {
-                eh2 = eh;
-                velvatixEventHandler eh3 = (velvatixEventHandler)Delegate.Combine(eh2, value);
-                eh = System.Threading.Interlocked.CompareExchange<velvatixEventHandler>(ref writeTagHandler, eh3, eh2);
+                expected = current;
+                velvatixEventHandler updated = (velvatixEventHandler)Delegate.Combine(expected, value);
+                current = System.Threading.Interlocked.CompareExchange<velvatixEventHandler>(ref writeTagHandler, updated, expected);
 
-            } while (eh != eh2);
+            } while (current != expected);
         }
         remove
         {
             // Same retry loop as add, using Delegate.Remove so concurrent unsubscribes are not
             // lost.
-            velvatixEventHandler eh = writeTagHandler;
-            velvatixEventHandler eh2;
+            velvatixEventHandler current = writeTagHandler;
+            velvatixEventHandler expected;
             do
             {
-                eh2 = eh;
-                velvatixEventHandler eh3 = (velvatixEventHandler)Delegate.Remove(eh2, value);
-                eh = System.Threading.Interlocked.CompareExchange<velvatixEventHandler>(ref writeTagHandler, eh3, eh2);
+                expected = current;
+                velvatixEventHandler updated = (velvatixEventHandler)Delegate.Remove(expected, value);
+                current = System.Threading.Interlocked.CompareExchange<velvatixEventHandler>(ref writeTagHandler, updated, expected);
 
-            } while (eh != eh2);
+            } while (current != expected);
         }
 
     }
@@ -241,7 +241,7 @@ namespace soldeVo
         }
 
         // define callback function
-        WriteNotificationDelegate proc1 = new WriteNotificationDelegate(LocalWriteCallBack);
+        WriteNotificationDelegate callback = new WriteNotificationDelegate(LocalWriteCallBack);
         // The native library keeps only a raw pointer to this delegate, so the handle pins it
         // against garbage collection for as long as the server can call back. It is released in
         // velvatixDownOPC, or here when init runs again and a new delegate takes its place.
@@ -249,11 +249,11 @@ namespace soldeVo
         {
             gch.Free();
         }
-        gch = GCHandle.Alloc(proc1);
+        gch = GCHandle.Alloc(callback);
 
         // true asks the library to convert written values to the tag's native type before the
         // callback gets them.
-        Result = EnableWriteNotification(proc1, true);
+        Result = EnableWriteNotification(callback, true);
         if (!Result)
         {
             return 2;
@@ -371,32 +371,32 @@ namespace soldeVo
                                           OPC_Quality Quality,
                                           long timestamp)
     {
-        System.Runtime.InteropServices.ComTypes.FILETIME timestampA = new System.Runtime.InteropServices.ComTypes.FILETIME();
-        // FILETIME is two 32-bit halves. The union splits the 64-bit value: i1 at offset 0 is the
-        // low half and i2 at offset 4 is the high half. For example, 0x0000000100000002 gives
+        System.Runtime.InteropServices.ComTypes.FILETIME fileTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
+        // FILETIME is two 32-bit halves. The union splits the 64-bit value: low at offset 0 and
+        // high at offset 4. For example, 0x0000000100000002 gives
         // dwHighDateTime 1 and dwLowDateTime 2. A value from DateTime.ToFileTimeUtc, in 100 ns
         // ticks since 1601, fits this layout.
-        l2iUnion tem1 = new l2iUnion();
-        tem1.l = timestamp;
-        timestampA.dwHighDateTime = tem1.i2;
-        timestampA.dwLowDateTime = tem1.i1;
+        l2iUnion halves = new l2iUnion();
+        halves.whole = timestamp;
+        fileTime.dwHighDateTime = halves.high;
+        fileTime.dwLowDateTime = halves.low;
 
-        return UpdateTagWithTimeStamp(TagHandle, Value, (ushort)Quality, timestampA);
+        return UpdateTagWithTimeStamp(TagHandle, Value, (ushort)Quality, fileTime);
 
     }
     public bool velvatixReadTagWithTimeStamp(uint TagHandle, ref object Value, ref ushort Quality, ref long timestamp)
     {
-        System.Runtime.InteropServices.ComTypes.FILETIME timestampA = new System.Runtime.InteropServices.ComTypes.FILETIME();
-        l2iUnion tem1 = new l2iUnion();
+        System.Runtime.InteropServices.ComTypes.FILETIME fileTime = new System.Runtime.InteropServices.ComTypes.FILETIME();
+        l2iUnion halves = new l2iUnion();
 
-        bool Result = ReadTagWithTimeStamp(TagHandle, ref Value, ref Quality, ref timestampA);
+        bool Result = ReadTagWithTimeStamp(TagHandle, ref Value, ref Quality, ref fileTime);
         if (Result)
         {
             // Joins the two halves back into one 64-bit value, the reverse of
             // velvatixUpdateTagWithTimeStamp.
-            tem1.i2 = timestampA.dwHighDateTime;
-            tem1.i1 = timestampA.dwLowDateTime;
-            timestamp = tem1.l;
+            halves.high = fileTime.dwHighDateTime;
+            halves.low = fileTime.dwLowDateTime;
+            timestamp = halves.whole;
         }
         else
         {
@@ -445,11 +445,11 @@ namespace soldeVo
     internal struct l2iUnion
     {
         [FieldOffset(0)]
-        public Int64 l;
+        public Int64 whole;
         [FieldOffset(0)]
-        public Int32 i1;
+        public Int32 low;
         [FieldOffset(4)]
-        public Int32 i2;
+        public Int32 high;
     }
     #endregion /*Structures*/
     /*-------------------------------------------------------------------------*/
