@@ -39,11 +39,11 @@ public class ClientTests
         {
             uint speed = server.velvatixCreateTag("speed", 0, OPC_Quality.OPC_QUALITY_BAD, true);
             Assert.True(ClientConnect());
-            Assert.Equal(192u, Write(speed, 5));
+            Assert.Equal((uint)OPC_Quality.OPC_QUALITY_GOOD, Write(speed, 5));
 
             velvatixEventArgs seen = null;
             server.velvatixEventWriteTag += e => seen = e;
-            Assert.Equal(192u, Write(speed, 7));
+            Assert.Equal((uint)OPC_Quality.OPC_QUALITY_GOOD, Write(speed, 7));
             Assert.Equal(speed, seen.opcHandle);
             Assert.Equal(7, seen.opcValue);
             object value = null;
@@ -53,7 +53,7 @@ public class ClientTests
             Assert.Equal(7, value);
             Assert.Equal((ushort)OPC_Quality.OPC_QUALITY_GOOD, quality);
 
-            Assert.Equal(192u, Write(speed, 3.0));
+            Assert.Equal((uint)OPC_Quality.OPC_QUALITY_GOOD, Write(speed, 3.0));
             Assert.Equal(3, seen.opcValue);
             Write(speed, "fast", accepted: false);
         }
