@@ -314,8 +314,8 @@ namespace soldeVo
             if (gch.IsAllocated)
             {
                 UninitWTOPCsvr();
+                gch.Free();
             }
-            gch.Free();
         }
         catch
         {
